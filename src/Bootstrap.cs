@@ -56,7 +56,7 @@ namespace TorleVel.Voice {
         public float Distance;
         public uint Sequence;
         public bool Seen;
-        public OpusDecoder Decoder = OpusDecoder.Create(48000, 1);
+        public OpusDecoder Decoder = new OpusDecoder(48000, 1);
     }
 
     public sealed class Packet {
@@ -427,7 +427,7 @@ namespace TorleVel.Voice {
             try {
                 memory = MemoryMappedFile.OpenExisting(mapping, MemoryMappedFileRights.ReadWrite);
                 view = memory.CreateViewAccessor(0, 2048, MemoryMappedFileAccess.ReadWrite);
-                encoder = OpusEncoder.Create(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+                encoder = new OpusEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
                 encoder.Bitrate = 24000; encoder.Complexity = 4;
                 int heartbeat = 0;
                 while (!stop) {
