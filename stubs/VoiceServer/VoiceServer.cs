@@ -32,6 +32,9 @@ namespace TorleVel.Voice.Server {
             server.SslConfiguration.ServerCertificate = cert;
             server.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
             server.AddWebSocketService<Peer>("/voice", peer => peer.owner = this);
+            // Each TLS handshake holds a pool thread while Mono's inner reads wait for another one:
+            // without spare threads, joins stall for seconds.
+            ThreadPool.SetMinThreads(32, 32);
             server.Start();
         }
         public void Dispose() { server.Stop(); }
