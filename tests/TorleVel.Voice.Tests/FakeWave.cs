@@ -51,7 +51,7 @@ namespace TorleVel.Voice.Tests {
                 if (!Hold && playback.Count > 0) {
                     var samples = new short[960];
                     Marshal.Copy(Marshal.ReadIntPtr(playback[0]), samples, 0, 960);
-                    Played.Add(samples);
+                    lock (Played) Played.Add(samples);
                     Marshal.WriteInt32(playback[0], Flags, 1);
                     playback.RemoveAt(0);
                 }

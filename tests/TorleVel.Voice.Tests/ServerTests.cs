@@ -69,5 +69,21 @@ namespace TorleVel.Voice.Tests {
                 Assert.Equal(error, host.Status(800));
             }
         }
+
+        [Fact]
+        public void TalkAndListen() {
+            string realm = Guid.NewGuid().ToString();
+            int at = 0;
+            var tone = new FakeWave { Source = () => Enumerable.Range(at += 960, 960).Select(i => (short)(10000 * Math.Sin(i * 2 * Math.PI * 440 / 48000))).ToArray() };
+            FakeWave near = new FakeWave(), far = new FakeWave();
+            using (HostBlock hal = Join("Hal", 0, realm, tone), ivy = Join("Ivy", 3, realm, near), jon = Join("Jon", 20, realm, far)) {
+                hal.Talking = true;
+                StartTests.Until(() => { lock (near.Played) return near.Played.Count >= 30; });
+                int level;
+                lock (near.Played) level = near.Played.Skip(10).Take(20).Select(frame => frame.Max(x => Math.Abs((int)x))).OrderBy(x => x).ElementAt(10);
+                Assert.InRange(level, 5400, 6600);
+                Assert.Empty(far.Played);
+            }
+        }
     }
 }
