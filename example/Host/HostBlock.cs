@@ -30,7 +30,7 @@ namespace TorleVel.Voice.Host {
         }
         void Tick() {
             lock (gate) {
-                if (view.ReadInt32(812) == 1 && Grant != null) { Ticket(Player, Grant[0], Grant[1], Grant[2], 0, 0); view.Write(812, 0); }
+                if (view.ReadInt32(812) == 1 && Grant != null) { Ticket(); view.Write(812, 0); }
                 Locked(4, () => {
                     var b = new byte[84];
                     BitConverter.GetBytes(Environment.TickCount).CopyTo(b, 8);
@@ -48,6 +48,8 @@ namespace TorleVel.Voice.Host {
             write();
             view.Write(at, sequence + 2);
         }
+        /// <summary>Writes a fresh ticket for the player from Grant.</summary>
+        public void Ticket() { Ticket(Player, Grant[0], Grant[1], Grant[2], 0, 0); }
         /// <summary>Writes a ticket with a new random value, issued ageMs ago, under the lock at 900.</summary>
         public void Ticket(string name, string url, string pin, string realm, int status, int ageMs) {
             byte[] json = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new { name, ticket = Guid.NewGuid().ToString("N"), voiceUrl = url, certificatePin = pin, realm }));

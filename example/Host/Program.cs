@@ -14,7 +14,7 @@ namespace TorleVel.Voice.Host {
                 Player = args[0], Realm = args[1], Map = int.Parse(args[2]), X = int.Parse(args[3]), Y = int.Parse(args[4]),
                 Talking = args[5] == "1", Listening = args[6] == "1", Grant = new[] { args[7], args[8], args[1] }
             }) {
-                host.Ticket(host.Player, args[7], args[8], args[1], 0, 0);
+                host.Ticket();
                 if (Bootstrap.Start(mapping) != 0) { Console.WriteLine("Bootstrap.Start failed"); return 1; }
                 for (int second = 0; second < int.Parse(args[9]); second++) {
                     Thread.Sleep(1000);

@@ -26,7 +26,7 @@ namespace TorleVel.Voice.Tests {
         internal static HostBlock Join(string name, int x, string realm, FakeWave device = null, string url = null, string pin = null) {
             HostBlock host = StartTests.Player(name, x);
             host.Grant = new[] { url ?? Server.Url, pin ?? Server.Pin, realm };
-            host.Ticket(name, host.Grant[0], host.Grant[1], realm, 0, 0);
+            host.Ticket();
             if (device != null) Devices.Enqueue(device);
             new Engine(host.Mapping).Start();
             StartTests.Until(() => Devices.IsEmpty);
