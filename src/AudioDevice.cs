@@ -128,7 +128,7 @@ public sealed class AudioDevice : IAudioDevice, IAudioDiagnostics, IPlaybackCloc
                 {
                     var frame=(short[])carry.Clone();carried=0;
                     int level=0;foreach(short sample in frame)
-                        level=Math.Max(level,Math.Abs(sample));
+                        level=Math.Max(level,Math.Abs((int)sample));
                     // Peak decays by 7/8 per loop pass once no frame has arrived for 100 ms.
                     peak=level;peakAt=(uint)Environment.TickCount;
                     Interlocked.Increment(ref inputFrames);

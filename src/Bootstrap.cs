@@ -326,7 +326,7 @@ namespace TorleVel.Voice {
         void Captured(short[] pcm) {
             Interlocked.Increment(ref framesCaptured);
             captureAt = unchecked((uint)Environment.TickCount);
-            int peak = 0; foreach (short value in pcm) peak = Math.Max(peak, Math.Abs(value));
+            int peak = 0; foreach (short value in pcm) peak = Math.Max(peak, Math.Abs((int)value));
             this.peak = peak;
             Snapshot now = Read();
             // At most 4 packets wait to be sent. Beyond that, new frames are dropped rather than

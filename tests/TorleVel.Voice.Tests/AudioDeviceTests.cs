@@ -6,7 +6,7 @@ namespace TorleVel.Voice.Tests {
     public class AudioDeviceTests {
         [Fact]
         public void CaptureHandsOnWholeFramesFromBuffersOfOtherSizes() {
-            short next = 0;
+            short next = short.MinValue;
             var wave = new FakeWave { Source = () => Enumerable.Range(0, 600).Select(i => next++).ToArray() };
             var frames = new List<short[]>();
             using (var device = new AudioDevice(frame => { lock (frames) frames.Add(frame); }, wave)) {
@@ -16,7 +16,7 @@ namespace TorleVel.Voice.Tests {
             }
             short[] heard = frames.Take(3).SelectMany(x => x).ToArray();
             Assert.True(frames.All(x => x.Length == 960));
-            Assert.Equal(Enumerable.Range(0, 2880).Select(i => (short)i), heard);
+            Assert.Equal(Enumerable.Range(short.MinValue, 2880).Select(i => (short)i), heard);
         }
 
         [Fact]

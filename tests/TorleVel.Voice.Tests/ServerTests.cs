@@ -36,9 +36,11 @@ namespace TorleVel.Voice.Tests {
         [Fact]
         public void JoinAndSeeWhoIsNear() {
             string realm = Guid.NewGuid().ToString();
-            using (HostBlock dan = Join("Dan", 0, realm), eli = Join("Eli", 3, realm)) {
+            var clipping = new FakeWave { Source = () => Enumerable.Repeat(short.MinValue, 960).ToArray() };
+            using (HostBlock dan = Join("Dan", 0, realm, new FakeWave()), eli = Join("Eli", 3, realm, clipping)) {
                 eli.Talking = true;
-                StartTests.Until(() => dan.Status(840) == 1 && dan.Talkers().Contains("Eli"));
+                StartTests.Until(() => dan.Status(840) == 1 && dan.Talkers().Contains("Eli") && eli.Status(828) > 0);
+                Assert.Equal(0, eli.Status(848));
                 Assert.Equal(0, dan.Status(800));
                 Assert.Equal(2, dan.Status(264));
                 Assert.Equal(0, eli.Status(800));
