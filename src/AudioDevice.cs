@@ -27,7 +27,7 @@ public sealed class AudioDevice : IAudioDevice, IAudioDiagnostics, IPlaybackCloc
     private readonly Thread owner;
     private volatile bool stopping,wanted,flush,micReady,outputReady;
     private bool running;
-    private nint mic,speaker;
+    private IntPtr mic,speaker;
     private int busyOutput,carried,nextInput;
     private int inputFrames,outputFrames,peak,inputError,outputError;
     private uint peakAt;
@@ -57,7 +57,7 @@ public sealed class AudioDevice : IAudioDevice, IAudioDiagnostics, IPlaybackCloc
         Marshal.StructureToPtr(new Header{data=buffer.Data,length=960*2},buffer.Hdr,false);
         return buffer;
     }
-    private bool Prepare(bool record,nint device,List<Buffer> buffers)
+    private bool Prepare(bool record,IntPtr device,List<Buffer> buffers)
     {
         // A buffer is added to the list before Prepare runs. Cleanup therefore frees it even if
         // Prepare fails.
@@ -219,7 +219,7 @@ public sealed class AudioDevice : IAudioDevice, IAudioDiagnostics, IPlaybackCloc
             Cleanup(true,mic,input);Cleanup(false,speaker,output);
         }
     }
-    private void Cleanup(bool record,nint device,List<Buffer> buffers)
+    private void Cleanup(bool record,IntPtr device,List<Buffer> buffers)
     {
         if(device!=IntPtr.Zero)
         {
