@@ -116,13 +116,13 @@ public sealed class AudioDevice : IAudioDevice, IAudioDiagnostics, IPlaybackCloc
             if((h.flags&1)==0)return;
             // recorded is a byte count. It is capped at one frame in case the device reports more.
             int samples=Math.Min(960,(int)h.recorded/2);
-            var captured=new short[samples];
-            if(samples>0)Marshal.Copy(b.Data,captured,0,samples);
+            var source=new short[samples];
+            if(samples>0)Marshal.Copy(b.Data,source,0,samples);
             int sourceAt=0;
             while(wanted&&sourceAt<samples)
             {
                 int copied=Math.Min(960-carried,samples-sourceAt);
-                Array.Copy(captured,sourceAt,carry,carried,copied);
+                Array.Copy(source,sourceAt,carry,carried,copied);
                 sourceAt+=copied;carried+=copied;
                 if(carried==960)
                 {
@@ -134,7 +134,7 @@ public sealed class AudioDevice : IAudioDevice, IAudioDiagnostics, IPlaybackCloc
                     Interlocked.Increment(ref inputFrames);
                     // The callback runs on the device thread. If it throws, InputError becomes -2,
                     // but the frame is still counted.
-                    try{this.captured(frame);}
+                    try{captured(frame);}
                     catch{inputError=-2;}
                 }
             }
