@@ -396,12 +396,11 @@ namespace TorleVel.Voice {
             Snapshot lastState = null;
             try {
                 while (!stop) {
-                    Snapshot captured = Read();
-                    if (captured != null) lastState = captured;
-                    Snapshot current = captured;
+                    Snapshot state = Read();
+                    if (state != null) lastState = state;
                     // Recording needs every flag, including the same player name the connection
                     // joined with.
-                    bool allowed = joined && current != null && current.Active && current.Foreground && current.Talking && string.Equals(current.Name, identity, StringComparison.OrdinalIgnoreCase) && audio.MicrophoneAvailable;
+                    bool allowed = joined && state != null && state.Active && state.Foreground && state.Talking && string.Equals(state.Name, identity, StringComparison.OrdinalIgnoreCase) && audio.MicrophoneAvailable;
                     recording = allowed;
                     // The device is only toggled on a change. Queued packets are discarded when
                     // recording stops.
