@@ -392,7 +392,7 @@ namespace TorleVel.Voice {
             identity = "";
         }
         void AudioLoop() {
-            bool recordedForeground = false, listening = false;
+            bool deviceRecording = false, listening = false;
             Snapshot lastState = null;
             try {
                 while (!stop) {
@@ -404,7 +404,7 @@ namespace TorleVel.Voice {
                     recording = allowed;
                     // The device is only toggled on a change. Queued packets are discarded when
                     // recording stops.
-                    if (allowed != recordedForeground) { recordedForeground = allowed; recordAt = unchecked((uint)Environment.TickCount); audio.Record(allowed); if (!allowed) { Packet discarded; while (outbound.TryDequeue(out discarded)) { } } }
+                    if (allowed != deviceRecording) { deviceRecording = allowed; recordAt = unchecked((uint)Environment.TickCount); audio.Record(allowed); if (!allowed) { Packet discarded; while (outbound.TryDequeue(out discarded)) { } } }
                     // Uses the last good snapshot, so playback survives brief read misses for up
                     // to 1 s.
                     bool wantsAudio = joined && lastState != null && lastState.Active && lastState.Listening && !(unchecked((uint)(Environment.TickCount - lastState.Tick)) > 1000);
