@@ -99,7 +99,7 @@ namespace TorleVel.Voice {
         int errorCode;
         int framesCaptured, framesSent, framesReceived, framesMixed, peak;
         uint captureAt, recordAt;
-        string authorizedRealm = "TorleVel-test", usedGrant = "";
+        string authorizedRealm = "TorleVel-test", usedTicket = "";
         bool advertisedTalk, advertisedListen;
 
         public Engine(string value) { mapping = value; }
@@ -198,8 +198,8 @@ namespace TorleVel.Voice {
                 string value = (string)grant["ticket"];
                 // A ticket is only accepted once. Reading the same grant twice falls through to
                 // failure 50.
-                if (value == usedGrant) break;
-                usedGrant = value;
+                if (value == usedTicket) break;
+                usedTicket = value;
                 return grant;
             }
             // Writing 1 at 812 signals that a fresh ticket is wanted.
